@@ -108,7 +108,7 @@ namespace SunChase
         {
             // The status check keeps a second load from starting while one runs. Before Awake
             // there is no instance to start the coroutine on.
-            if (Bomb.State == Bomb.Status.NotLoaded && instance != null) instance.StartCoroutine(Bomb.Find());
+            if (Bomb.State == Bomb.Status.NotTried && instance != null) instance.StartCoroutine(Bomb.Find());
         }
 
         // New mass. Replace it with the bomb and hide the mass itself: the bomb takes its place, only
