@@ -17,6 +17,8 @@ GameContent.RegisterLevels(!args.Contains("--no-rift"));
 SceneManager.LoadScene("Main-Menu");
 for (int i = 0; i < 10; i++) Time.Step(1 / 30f);
 GameContent.LoadRun(args.FirstOrDefault(a => !a.StartsWith("--")) ?? "Campaign");
+// The mass starts in the next frame, its bomb in the one after.
+Time.Step(1 / 30f);
 Time.Step(1 / 30f);
 
 string line;
