@@ -77,7 +77,8 @@ internal static class Bomb
             bool cut = false;
             try { cut = Cut(go, kb); }
             catch (System.Exception e) { SunChasePlugin.Log.LogError($"Cutting the bomb out of {l.id}: {e}"); }
-            if (!cut) { Addressables.Release(op); continue; }
+            // A failed cut may have made a holder and a level copy already; they go with the level.
+            if (!cut) { if (holder != null) Object.Destroy(holder); Addressables.Release(op); continue; }
 
             SunChasePlugin.Log.LogInfo($"Bomb module cut from {l.id}");
             State = Status.Found;
@@ -163,8 +164,9 @@ internal static class Bomb
         copy.transform.SetPositionAndRotation(root.position, root.rotation);
 
         SunPath = IndexPath(root, kb.transform);
-        if (seq != null) SequencePath = IndexPath(root, seq.transform);
+        SequencePath = seq != null ? IndexPath(root, seq.transform) : null;
         if (button != null) { ButtonPath = IndexPath(root, button.transform); ButtonType = button.GetType(); ButtonEvent = buttonEvent; }
+        else ButtonPath = null;
 
         // the kept transforms, mapped onto the copy
         var keepCopy = new HashSet<Transform>(keep.Select(t => Follow(copy.transform, IndexPath(root, t))));
@@ -176,10 +178,12 @@ internal static class Bomb
         foreach (var c in copy.GetComponents<Component>().Where(c => c is not Transform).ToList())
             Object.DestroyImmediate(c);
         // Prune destroyed siblings and shifted indices, so the paths are recomputed on the copy;
-        // the pre-prune paths are only valid on the source level.
+        // the pre-prune paths are only valid on the source level. A part refused for its size is gone
+        // from the copy: without the sun this level gives no bomb.
+        if (sunC == null) return false;
         SunPath = IndexPath(copy.transform, sunC);
-        if (seqC != null) SequencePath = IndexPath(copy.transform, seqC);
-        if (buttonC != null) ButtonPath = IndexPath(copy.transform, buttonC);
+        SequencePath = seqC != null ? IndexPath(copy.transform, seqC) : null;
+        ButtonPath = buttonC != null ? IndexPath(copy.transform, buttonC) : null;
 
         Template = copy;
         SunChasePlugin.Log.LogInfo($"Bomb module: {copy.GetComponentsInChildren<Transform>(true).Length} objects, components " +
