@@ -2,14 +2,11 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
 using UnityEngine.ResourceManagement.AsyncOperations;
-using UnityEngine.SceneManagement;
 
 namespace SunChase;
 
@@ -64,7 +61,7 @@ internal static class Bomb
         foreach (var l in levels)
         {
             AsyncOperationHandle<GameObject> op;
-            try { op = Addressables.LoadAssetAsync<GameObject>(((AssetReference)l.levelAssetReference).RuntimeKey); }
+            try { op = Addressables.LoadAssetAsync<GameObject>(l.levelAssetReference.RuntimeKey); }
             catch (System.Exception e) { SunChasePlugin.Log.LogWarning($"Load {l.id}: {e.Message}"); continue; }
             while (!op.IsDone) yield return null;
 
@@ -94,7 +91,7 @@ internal static class Bomb
         var all = level.GetComponentsInChildren<MonoBehaviour>(true).Where(m => m != null).ToList();
         // The sequence is the first UT_Timer with an Inspector listener calling GrowTo on this
         // kill bubble.
-        var seq = all.OfType<UT_Timer>().FirstOrDefault(t => Events(t).Any(e => Calls(e).Any(c => c.target == (Object)kb && c.method == "GrowTo")));
+        var seq = all.OfType<UT_Timer>().FirstOrDefault(t => Events(t).Any(e => Calls(e).Any(c => c.target == kb && c.method == "GrowTo")));
         MonoBehaviour button = null;
         FieldPath buttonEvent = null;
         if (seq != null)
@@ -102,7 +99,7 @@ internal static class Bomb
             {
                 if (b == seq) continue;
                 foreach (var p in EventsWithPaths(b))
-                    if (Calls(p.Ev).Any(c => c.target == (Object)seq || c.target == (Object)seq.gameObject)) { button = b; buttonEvent = p.Path; break; }
+                    if (Calls(p.Ev).Any(c => c.target == seq || c.target == seq.gameObject)) { button = b; buttonEvent = p.Path; break; }
                 if (button != null) break;
             }
         SunChasePlugin.Log.LogInfo($"Bomb: sun {Path(root, kb.transform)}, sequence {(seq != null ? Path(root, seq.transform) : "none")}, " +

@@ -52,7 +52,7 @@ namespace SunChase
             console = c;
             CommandConsole.BuildCommand("sun_spd", SunSpeedCommand)
                 .NotCheat()
-                .Description("sun_spd <vanilla|mass_logic|player [run|walk|crouch]|m/s>: how fast the sun grows. vanilla = the Rift's, mass_logic = speeds up and slows down like the mass, player = your own run / walk / crouch speed")
+                .Description(Usage + ": how fast the sun grows. vanilla = the Rift's, mass_logic = speeds up and slows down like the mass, player = your own run / walk / crouch speed")
                 .AutocompleteCustom(ac =>
                 {
                     // Only the first two arguments get suggestions; a speed in m/s is typed
